@@ -54,7 +54,7 @@ public partial class BuscadorAtualizacao(HttpClient http, string urlAtualizacoes
         public bool Pronta => Pasta is not null;
     }
 
-    public async Task<Resultado> BuscarAsync(string versaoAtual, string pastaDownloads, CancellationToken ct)
+    public async Task<Resultado> BuscarAsync(string versaoAtual, string pastaDownloads, CancellationToken ct = default)
     {
         // The tick count changes the query on every call, so an intermediate cache can't serve an
         // older manifest.
