@@ -18,7 +18,7 @@ namespace valvotia.combinado.win.comum.Services.Atualizacao;
 public partial class BuscadorAtualizacao(HttpClient http, string urlAtualizacoes, string? chavePublicaPem = null)
 {
     /// <summary>
-    /// 300 MiB, that is 314,572,800 bytes; the L suffix keeps the product from overflowing int.
+    /// 300 MiB, that is 314,572,800 bytes.
     /// </summary>
     private const long TamanhoMaximo = 300L * 1024 * 1024;
 
